@@ -1,0 +1,8 @@
+// Stand-in for Ryujinx's shader IR (not served by any registry): only the members TypedStorageAddress and its probe use.
+
+namespace Ryujinx.Graphics.Shader.IntermediateRepresentation
+{
+    interface INode
+    {
+    }
+}

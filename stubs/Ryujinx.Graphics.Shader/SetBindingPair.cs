@@ -1,0 +1,6 @@
+// Stand-in for Ryujinx's shader translator (not served by any registry): only the members totk_xlate calls.
+
+namespace Ryujinx.Graphics.Shader
+{
+    public readonly record struct SetBindingPair(int SetIndex, int Binding);
+}
