@@ -116,6 +116,30 @@ public sealed class TranslateTests : IDisposable
     }
 
     [Fact]
+    public void TypedStorageAddressDoesNotTakeTheLoopBackEdge()
+    {
+        var assembly = typeof(Ryujinx.Graphics.Shader.IGpuAccessor).Assembly;
+        Type Ir(string name) => assembly.GetType("Ryujinx.Graphics.Shader.IntermediateRepresentation." + name, true)!;
+        object Helper(string name, params object[] args) => Ir("OperandHelper").GetMethod(name)!.Invoke(null, args)!;
+        object preheader = Activator.CreateInstance(Ir("BasicBlock"), 0)!, header = Activator.CreateInstance(Ir("BasicBlock"), 1)!, body = Activator.CreateInstance(Ir("BasicBlock"), 2)!;
+        Ir("BasicBlock").GetProperty("Next")!.SetValue(header, body);
+        var condition = Array.CreateInstance(Ir("Operand"), 1);
+        condition.SetValue(Helper("Argument", 0), 0);
+        Ir("BasicBlock").GetMethod("Append")!.Invoke(header, new[] { Activator.CreateInstance(Ir("Operation"), Enum.Parse(Ir("Instruction"), "BranchIfFalse"), Helper("Label"), condition)! });
+        // 循环头的 Phi：body 跳回 header，回边上的值属于下一次迭代
+        object Phi(int word)
+        {
+            object dest = Helper("Local"), phi = Activator.CreateInstance(Ir("PhiNode"), dest)!;
+            phi.GetType().GetMethod("AddSource")!.Invoke(phi, new[] { preheader, Helper("Const", 0) });
+            phi.GetType().GetMethod("AddSource")!.Invoke(phi, new[] { body, Helper("Cbuf", 0, word) });
+            return dest;
+        }
+        var isBase = assembly.GetType("Ryujinx.Graphics.Shader.Translation.Optimizations.TypedStorageAddress", true)!.GetMethod("IsBase")!;
+
+        Assert.False((bool)isBase.Invoke(null, new[] { body, Phi(8), Phi(9), 0, 8 })!);
+    }
+
+    [Fact]
     public void GeometryRequestContract()
     {
         string gs = Sph(Geometry, 1, 7, 3), pass = Sph(Geometry | Passthrough, 1, 7, 1);

@@ -135,7 +135,7 @@ namespace Ryujinx.Graphics.Shader.Translation.Optimizations
                 {
                     operand = copy.GetSource(0);
                 }
-                else if (operand.AsgOp is PhiNode phi && GetGuard(block) is Operation guard && GetGuardedSource(phi, guard) is Operand source)
+                else if (operand.AsgOp is PhiNode phi && GetGuard(block) is Operation guard && GetGuardedSource(block, phi, guard) is Operand source)
                 {
                     operand = source;
                 }
@@ -146,12 +146,17 @@ namespace Ryujinx.Graphics.Shader.Translation.Optimizations
             }
         }
 
-        private static Operand GetGuardedSource(PhiNode phi, Operation guard)
+        private static Operand GetGuardedSource(BasicBlock block, PhiNode phi, Operation guard)
         {
             Operand source = null;
 
             for (int index = 0; index < phi.SourcesCount; index++)
             {
+                if (phi.GetBlock(index).Index >= block.Index)
+                {
+                    return null;
+                }
+
                 if (GetGuard(phi.GetBlock(index)) is Operation other &&
                     other.Inst == guard.Inst &&
                     other.GetSource(0) == guard.GetSource(0))
