@@ -204,21 +204,21 @@ static class SwshXlate
             return 0;
         }
         var manifest = JsonNode.Parse(File.ReadAllText(args[0]))!.AsArray();
-        string outDir2 = args[1];
-        Directory.CreateDirectory(outDir2);
-        int ok2 = 0, fail = 0;
+        string outDir = args[1];
+        Directory.CreateDirectory(outDir);
+        int ok = 0, fail = 0;
         foreach (var n in manifest)
         {
             var job = n!.AsObject();
-            string err = Translate(job, outDir2);
-            if (err == null) ok2++;
+            string err = Translate(job, outDir);
+            if (err == null) ok++;
             else
             {
                 fail++;
                 Console.Error.WriteLine($"【红】{(string)job["key"]!}：{err}");
             }
         }
-        Console.WriteLine($"翻译 {ok2} 成功，{fail} 失败");
+        Console.WriteLine($"翻译 {ok} 成功，{fail} 失败");
         return fail == 0 ? 0 : 1;
     }
 
