@@ -13,8 +13,9 @@ static class TypedStorageAddressProbe
     static object B(int slot, int word) { return H("Cbuf", slot, word); }
     static object Emit(string inst, params object[] sources)
     {
-        object destination = H("Local"), array = Array.CreateInstance(Operand, sources.Length);
-        for (int i = 0; i < sources.Length; i++) ((Array)array).SetValue(sources[i], i);
+        object destination = H("Local");
+        Array array = Array.CreateInstance(Operand, sources.Length);
+        for (int i = 0; i < sources.Length; i++) array.SetValue(sources[i], i);
         Activator.CreateInstance(Operation, Enum.Parse(Instruction, inst), destination, array);
         return destination;
     }
@@ -57,8 +58,8 @@ static class TypedStorageAddressProbe
         {
             object parent = Activator.CreateInstance(Block, 1)!;
             Block.GetProperty("Next")!.SetValue(parent, body);
-            object array = Array.CreateInstance(Operand, 1);
-            ((Array)array).SetValue(cond, 0);
+            Array array = Array.CreateInstance(Operand, 1);
+            array.SetValue(cond, 0);
             object branch = Activator.CreateInstance(Operation, Enum.Parse(Instruction, "BranchIfFalse"), H("Label"), array)!;
             Block.GetMethod("Append")!.Invoke(parent, new object[] { branch });
             return parent;
